@@ -597,7 +597,7 @@ public class BabySpecCameraController : MonoBehaviour
             PlayerControllerB localPlayer = GameNetworkManager.Instance?.localPlayerController;
             if (localPlayer != null && localPlayer.isPlayerDead)
             {
-                StartOfRound.Instance.SetSpectateCameraToGameOverMode(returnToShip: false, localPlayer);
+                StartOfRound.Instance.SetSpectateCameraToGameOverMode(enableGameOver: false, localPlayer);
             }
         }
 
