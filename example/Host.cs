@@ -227,6 +227,7 @@ namespace BabySpecExample
             s["culling"] = $"target {round.occlusionCuller.TargetOverride?.name ?? "none"}, tile {round.occlusionCuller.CurrentTile?.name ?? "none"}";
             TimeOfDay time = UnityEngine.Object.FindObjectOfType<TimeOfDay>();
             s["lighting"] = $"inside {time.insideLighting}, sun {time.sunDirect.enabled}";
+            s["doors"] = string.Join(", ", UnityEngine.Object.FindObjectsOfType<DoorLock>().Select(d => $"{d.name} open {d.isDoorOpened}"));
             s["player1 holding"] = Player1.currentlyHeldObjectServer?.name ?? "nothing";
             s["player1 rock"] = Player1.playerBodyAnimator.GetInteger("RockBaby").ToString();
             foreach (GameObject trap in Placed.Where(t => t != null))

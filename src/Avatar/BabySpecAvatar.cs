@@ -249,7 +249,7 @@ namespace BabySpec.Avatar
                 return;
             }
 
-            Renderer[] renderers = _visualRoot.GetComponentsInChildren<Renderer>(false);
+            Renderer[] renderers = _visualRoot.GetComponentsInChildren<Renderer>(true);
             for (int i = 0; i < renderers.Length; i++)
             {
                 Renderer r = renderers[i];

@@ -49,7 +49,7 @@ public class StartOfRound : NetworkBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ReviveDeadPlayers()
     {
-        shipIsLeaving = false;
+        shipIsLeaving = overrideSpectateCamera = spectateCameraInGameOverMode = false;
         for (int i = 0; i < allPlayerScripts.Length; i++)
         {
             PlayerControllerB p = allPlayerScripts[i];
