@@ -48,6 +48,9 @@ namespace BabySpec.Tests
             return last;
         }
 
+        /// <summary>The trap or trigger placed last.</summary>
+        public static GameObject Placed => _host.Placed.Last();
+
         public static string Status(string name) => _host.Status().TryGetValue(name, out string v) ? v : null;
 
         /// <summary>Dies and enters baby mode, past the avatar's half second of safety.</summary>
