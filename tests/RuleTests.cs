@@ -29,6 +29,9 @@ namespace BabySpec.Tests
                 BabySpecConfig.StunDuration, BabySpecConfig.AINoiseRange, BabySpecConfig.WalkSpeed, BabySpecConfig.SprintSpeed });
 
             NetworkManager.Singleton.IsServer = false;
+            int applied = BepInEx.Logging.ManualLogSource.Lines.Count(l => l.EndsWith("Applied synchronized BabySpec config from host."));
+            BabySpec.Networking.BabySpecNetworkManager.Instance.OnNetworkSpawn();
+            Assert.Equal(applied + 1, BepInEx.Logging.ManualLogSource.Lines.Count(l => l.EndsWith("Applied synchronized BabySpec config from host.")));
             Run("set Movement/SprintSpeed 3", "set Client/LightIntensity 12");
             Assert.Equal(20f, BabySpecConfig.SprintSpeed);
             Assert.Equal(12f, BabySpecConfig.LightIntensity);
