@@ -183,7 +183,6 @@ namespace UnityEngine
         public float SqrDistance(Vector3 p) => (ClosestPoint(p) - p).sqrMagnitude;
         public bool Intersects(Bounds o) =>
             min.x <= o.max.x && max.x >= o.min.x && min.y <= o.max.y && max.y >= o.min.y && min.z <= o.max.z && max.z >= o.min.z;
-        public void Expand(float amount) => extents += Vector3.one * (amount * 0.5f);
     }
 
     public struct Ray

@@ -190,8 +190,6 @@ namespace UnityEngine
             }
             return default;
         }
-
-        public static GameObject Find(string name) => All.FirstOrDefault(g => g.name == name && g.activeInHierarchy);
     }
 
     public class Component : Object
@@ -203,7 +201,6 @@ namespace UnityEngine
         public GameObject gameObject { get => _gameObject; internal set => _gameObject = value; }
         public virtual Transform transform => gameObject.transform;
         public override string name { get => gameObject != null ? gameObject.name : base.name; set => gameObject.name = value; }
-        public string tag { get => gameObject.tag; set => gameObject.tag = value; }
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
@@ -227,7 +224,6 @@ namespace UnityEngine
         }
 
         internal bool EnabledFlag { get => _enabled; set => _enabled = value; }
-        public bool isActiveAndEnabled => enabled && gameObject.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour { }
@@ -267,8 +263,6 @@ namespace UnityEngine
             Vector3 local = Quaternion.Inverse(rotation) * (p - position), s = lossyScale;
             return new Vector3(s.x != 0f ? local.x / s.x : 0f, s.y != 0f ? local.y / s.y : 0f, s.z != 0f ? local.z / s.z : 0f);
         }
-
-        public void SetParent(Transform newParent) => SetParent(newParent, true);
 
         public void SetParent(Transform newParent, bool worldPositionStays)
         {
@@ -315,14 +309,12 @@ namespace UnityEngine
         public static float deltaTime { get; internal set; } = EngineLoop.Step;
         public static float time { get; internal set; }
         public static float realtimeSinceStartup => time;
-        public static int frameCount { get; internal set; }
     }
 
     public static class Random
     {
         static readonly System.Random Rng = new System.Random();
         public static int Range(int min, int max) => Rng.Next(min, max);
-        public static float Range(float min, float max) => min + (float)Rng.NextDouble() * (max - min);
     }
 
     // Finds and calls engine messages by name, private ones included, on the most derived type.
@@ -447,7 +439,6 @@ namespace UnityEngine
         {
             Time.deltaTime = Step;
             Time.time += Step;
-            Time.frameCount++;
             Behaviour[] live = Live();
             foreach (Behaviour b in live)
                 if (!b.started && IsLive(b)) { b.started = true; Messages.Send(b, "Start"); }

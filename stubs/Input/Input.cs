@@ -16,7 +16,6 @@ namespace UnityEngine.InputSystem
         public struct CallbackContext
         {
             public bool performed { get; internal set; }
-            public InputAction action { get; internal set; }
         }
 
         public string name { get; }
@@ -35,7 +34,6 @@ namespace UnityEngine.InputSystem
         }
 
         public void Enable() => enabled = true;
-        public void Disable() => enabled = false;
         public T ReadValue<T>() where T : struct => enabled && _value is T v ? v : default;
         public bool IsPressed() => enabled && _value is float f && f > 0.5f;
         public bool WasPressedThisFrame() => enabled && _pressedThisFrame;
@@ -53,7 +51,7 @@ namespace UnityEngine.InputSystem
         {
             if (!enabled) return;
             _pressedThisFrame = true;
-            performed?.Invoke(new CallbackContext { performed = true, action = this });
+            performed?.Invoke(new CallbackContext { performed = true });
         }
 
         internal void Set(object value) => _value = value;
@@ -119,7 +117,6 @@ namespace LethalCompanyInputUtils.Api
 
         public bool Enabled => _actions.All(a => a.enabled);
         public void Enable() => _actions.ForEach(a => a.Enable());
-        public void Disable() => _actions.ForEach(a => a.Disable());
     }
 }
 

@@ -28,7 +28,6 @@ namespace Unity.Netcode
         public static NetworkManager Singleton { get; private set; }
         public bool IsServer { get; set; }
         public bool IsClient { get; private set; }
-        public bool IsHost => IsServer && IsClient;
         public bool IsListening { get; private set; }
         public bool IsConnectedClient => IsListening && IsClient;
         public ulong LocalClientId { get; private set; }
@@ -90,10 +89,7 @@ namespace Unity.Netcode
         public NetworkManager NetworkManager => NetworkManager.Singleton;
         public NetworkObject NetworkObject => GetComponent<NetworkObject>();
         public bool IsServer => NetworkManager != null && NetworkManager.IsServer;
-        public bool IsClient => NetworkManager != null && NetworkManager.IsClient;
-        public bool IsHost => NetworkManager != null && NetworkManager.IsHost;
         public ulong OwnerClientId => NetworkObject != null ? NetworkObject.OwnerClientId : 0;
-        public bool IsOwner => NetworkManager != null && OwnerClientId == NetworkManager.LocalClientId;
         public virtual void OnNetworkSpawn() { }
         public virtual void OnNetworkDespawn() { }
     }
