@@ -54,6 +54,8 @@ namespace BabySpec.Tests
             Assert.DoesNotContain("Poltergeist detected", output);
             Assert.Contains("baby mode: True", output);
             Assert.Contains("avatar cosmetics: \n", output.Replace("\r", ""));
+            // Without Poltergeist the five-line hint sits 22 below the vanilla hint's bottom (-160).
+            Assert.Contains("hint position: (0.00, -232.00, 0.00)", output);
         }
 
         [Fact]
