@@ -130,6 +130,9 @@ namespace UnityEngine
             if (before != activeInHierarchy) NotifyActive(activeInHierarchy);
         }
 
+        // Sets the flag alone, for the cloner, which sends the messages once the whole clone is built.
+        internal void SetActiveQuiet(bool value) => _activeSelf = value;
+
         // Runs Awake/OnEnable (or OnDisable) through this object and the children whose state follows it.
         internal void NotifyActive(bool active)
         {
@@ -361,14 +364,14 @@ namespace UnityEngine
             if (parent != null) rt.SetParent(parent, false);
             if (position.HasValue) rt.position = position.Value;
             if (rotation.HasValue) rt.rotation = rotation.Value;
-            if (original.activeSelf) { root.SetActiveQuiet(); if (root.activeInHierarchy) root.NotifyActive(true); }
+            if (original.activeSelf) { root.SetActiveQuiet(true); if (root.activeInHierarchy) root.NotifyActive(true); }
             return root;
         }
 
         static GameObject CloneTree(GameObject src, Dictionary<Object, Object> map)
         {
             var go = new GameObject(src.name, src.transform is RectTransform ? new[] { typeof(RectTransform) } : Type.EmptyTypes);
-            go.SetActiveFalseQuiet();
+            go.SetActiveQuiet(false);
             go.layer = src.layer;
             go.tag = src.tag;
             go.hideFlags = src.hideFlags;
@@ -389,7 +392,7 @@ namespace UnityEngine
                 cc.transform.localPosition = child.localPosition;
                 cc.transform.localRotation = child.localRotation;
                 cc.transform.localScale = child.localScale;
-                if (child.gameObject.activeSelf) cc.SetActiveQuiet();
+                if (child.gameObject.activeSelf) cc.SetActiveQuiet(true);
             }
             return go;
         }
@@ -416,13 +419,6 @@ namespace UnityEngine
             }
             return value;
         }
-    }
-
-    internal static class GameObjectQuiet
-    {
-        static readonly FieldInfo Active = typeof(GameObject).GetField("_activeSelf", BindingFlags.Instance | BindingFlags.NonPublic);
-        internal static void SetActiveQuiet(this GameObject go) => Active.SetValue(go, true);
-        internal static void SetActiveFalseQuiet(this GameObject go) => Active.SetValue(go, false);
     }
 
     /// <summary>
