@@ -107,7 +107,7 @@ namespace BabySpec.Tests
             Fresh();
             BabySpecAvatar baby = Baby();
             Transform cam = StartOfRound.Instance.spectateCamera.transform;
-            Assert.Equal(1.65f, Vector3.Distance(cam.position, baby.transform.position + Vector3.up * 0.55f), 2);
+            Assert.Equal(1.65f, CameraDistance(0.55f), 2);
             Run("hold look 50 -20", "frames 10", "hold look 0 0");
             Assert.Equal(new Vector3(26f, 40f, 0f).ToString(), new Vector3(cam.eulerAngles.x, cam.eulerAngles.y, 0f).ToString());
             Run("hold look 0 -5000", "frames 2", "hold look 0 0");

@@ -148,9 +148,8 @@ namespace BabySpec.Tests
         public void Camera_PulledInByWallsNeverNearerThanItsMinimumAndScaledByBabyScale()
         {
             Fresh();
-            BabySpecAvatar baby = Baby();
-            Transform cam = StartOfRound.Instance.spectateCamera.transform;
-            float Distance(float height) { Run("frames 1"); return Vector3.Distance(cam.position, baby.transform.position + Vector3.up * height); }
+            Baby();
+            float Distance(float height) { Run("frames 1"); return CameraDistance(height); }
             Teleport(new Vector3(0f, 0f, -6.5f));
             Assert.InRange(Distance(0.55f), 0.9f, 1.2f);
             Teleport(new Vector3(0f, 0f, -7.55f));

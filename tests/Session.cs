@@ -60,6 +60,10 @@ namespace BabySpec.Tests
             return Host.Avatar;
         }
 
+        /// <summary>How far the spectate camera is from the point that far above the baby.</summary>
+        public static float CameraDistance(float height) =>
+            Vector3.Distance(StartOfRound.Instance.spectateCamera.transform.position, Host.Avatar.transform.position + Vector3.up * height);
+
         /// <summary>Puts the baby somewhere, as walking there would.</summary>
         public static void Teleport(Vector3 to)
         {
