@@ -44,6 +44,7 @@ namespace BabySpecExample
 
         public static BabySpecAvatar Avatar => BabySpecNetworkManager.Instance?.GetAvatar(0);
         public static ConfigFile Config => Chainloader.PluginInfos[BabySpec.Plugin.PluginGuid].Instance.Config;
+        static Transform Baby => (Avatar ?? throw new InvalidOperationException("no baby yet: die, then key b")).transform;
         static PlayerControllerB Player1 => Game.Players[1];
         static string F(float v) => v.ToString("0.##", CultureInfo.InvariantCulture);
         static float P(string s) => float.Parse(s, CultureInfo.InvariantCulture);
@@ -58,7 +59,8 @@ namespace BabySpecExample
             {
                 return Execute(line, w) ?? Array.Empty<string>();
             }
-            catch (Exception e) when (e is IndexOutOfRangeException || e is FormatException || e is KeyNotFoundException)
+            catch (Exception e) when (e is IndexOutOfRangeException || e is FormatException || e is KeyNotFoundException
+                || e is InvalidOperationException || e is ArgumentException)
             {
                 return new[] { $"Cannot do '{line}': {e.Message}" };
             }
@@ -84,7 +86,7 @@ namespace BabySpecExample
                 case "player1": Player1Does(w); break;
                 case "place": Place(w[1]); break;
                 case "explode":
-                    Vector3 at = Avatar.transform.position + new Vector3(w.Length > 1 ? P(w[1]) : 1f, 0.3f, 0f);
+                    Vector3 at = Baby.position + new Vector3(w.Length > 1 ? P(w[1]) : 1f, 0.3f, 0f);
                     Landmine.SpawnExplosion(at, true, Landmine.KillRange, Landmine.DamageRange, Landmine.NonLethalDamage);
                     break;
                 case "enemy": return Enemy();
@@ -113,7 +115,7 @@ namespace BabySpecExample
         {
             if (w[1] == "grab" || w[1] == "hit")
             {
-                Vector3 baby = Avatar.transform.position;
+                Vector3 baby = Baby.position;
                 Player1.transform.position = baby + new Vector3(1.2f, 0f, 0f);
                 Transform eye = Player1.gameplayCamera.transform;
                 eye.rotation = Quaternion.LookRotation(baby + Vector3.up * 0.3f - eye.position, Vector3.up);
@@ -130,8 +132,9 @@ namespace BabySpecExample
 
         void Place(string what)
         {
+            Vector3 at = Baby.position + Vector3.up * 0.5f;
             var go = new GameObject("Placed " + what);
-            go.transform.position = Avatar.transform.position + Vector3.up * 0.5f;
+            go.transform.position = at;
             var box = go.AddComponent<BoxCollider>();
             box.isTrigger = true;
             box.size = new Vector3(1.5f, 1f, 1.5f);
