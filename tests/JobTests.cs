@@ -237,6 +237,12 @@ namespace BabySpec.Tests
             Assert.Equal("40", Status("avatar health"));
             Run("frames 30", "player1 hit", "frames 1");
             Assert.Equal("20", Status("avatar health"));
+
+            // A remote owner's copy hears of the stun only through the client RPC: it stops crying.
+            Run("key c");
+            typeof(BabySpecAvatar).GetMethod("EnterStunnedDeathClientRpc", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+                .Invoke(Host.Avatar, new object[] { 0d });
+            Assert.Equal("False", Status("avatar crying"));
         }
 
         [Fact]

@@ -99,7 +99,7 @@ namespace BabySpec.Tests
             {
                 ("outofbounds", g => g.GetComponent<OutOfBoundsTrigger>().enabled = false, "40"),
                 ("outofbounds", g => g.GetComponent<OutOfBoundsTrigger>().disableWhenRoundStarts = true, "40"),
-                ("kill", g => g.GetComponent<KillLocalPlayer>().disallowKillingInShip = true, "40"),
+                ("kill", g => g.GetComponent<KillLocalPlayer>().disallowKillingInShip = true, "0"),
                 ("hurt", null, "15"),
                 ("outofbounds", null, "0"),
             })

@@ -599,7 +599,7 @@ namespace BabySpec.Avatar
                         continue;
                     }
 
-                    if (player.actualClientId == clientId || player.playerClientId == clientId)
+                    if (player.actualClientId == clientId)
                     {
                         if (!string.IsNullOrWhiteSpace(player.playerUsername))
                         {
@@ -1674,6 +1674,7 @@ namespace BabySpec.Avatar
             }
 
             IsStunnedDead = true;
+            IsCrying = false;
             _respawnAtServerTime = respawnServerTime;
 
             StopClimbingLadder(false);

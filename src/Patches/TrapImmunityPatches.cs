@@ -144,11 +144,10 @@ namespace BabySpec.Patches
                 {
                     if (!interactTrigger.enabled || !interactTrigger.interactable || !interactTrigger.touchTrigger) return false;
                 }
-                if (__instance.disallowKillingInShip)
+                if (__instance.disallowKillingInShip && !avatarComp.IsInsideFactory)
                 {
-                    if (avatarComp.IsInsideFactory) return false;
                     // With disallowKillingInShip set, an avatar inside the ship's inner room
-                    // bounds is also spared.
+                    // bounds is spared; one inside the facility is not in the ship.
                     if (StartOfRound.Instance != null && StartOfRound.Instance.shipInnerRoomBounds != null)
                     {
                         if (StartOfRound.Instance.shipInnerRoomBounds.bounds.Contains(avatarComp.transform.position)) return false;

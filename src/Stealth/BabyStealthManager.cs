@@ -52,15 +52,15 @@ namespace BabySpec.Stealth
         public static bool IsUntargetable(PlayerControllerB player)
         {
             if (player == null) return false;
-            // Either id numbering matches, so a player is hidden whichever id was stored. A null
-            // player is never hidden.
-            return UntargetablePlayers.Contains(player.actualClientId) || UntargetablePlayers.Contains(player.playerClientId);
+            // The sets hold network client ids, so only actualClientId is matched. A null player
+            // is never hidden.
+            return UntargetablePlayers.Contains(player.actualClientId);
         }
 
         public static bool IsInvisible(PlayerControllerB player)
         {
             if (player == null) return false;
-            return InvisiblePlayers.Contains(player.actualClientId) || InvisiblePlayers.Contains(player.playerClientId);
+            return InvisiblePlayers.Contains(player.actualClientId);
         }
 
         public static void Clear()
