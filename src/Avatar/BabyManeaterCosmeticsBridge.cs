@@ -56,17 +56,17 @@ namespace BabySpec.Avatar
 
             try
             {
-                Type bmePluginType = info.Instance.GetType();
+                Type babyManeaterPluginType = info.Instance.GetType();
 
                 // Static prefab fields on the other plugin. A missing field or a value of another
                 // type gives null.
-                _propellerHat = bmePluginType.GetField("PropellerHat", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)?.GetValue(null) as GameObject;
-                _babyCandy = bmePluginType.GetField("BabyCandy", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)?.GetValue(null) as GameObject;
-                _mustache = bmePluginType.GetField("Mustache", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)?.GetValue(null) as GameObject;
-                _monocle = bmePluginType.GetField("Monocle", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)?.GetValue(null) as GameObject;
-                _leftHorn = bmePluginType.GetField("LeftHorn", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)?.GetValue(null) as GameObject;
-                _rightHorn = bmePluginType.GetField("RightHorn", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)?.GetValue(null) as GameObject;
-                _pacifier = bmePluginType.GetField("Pacifier", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)?.GetValue(null) as GameObject;
+                _propellerHat = babyManeaterPluginType.GetField("PropellerHat", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)?.GetValue(null) as GameObject;
+                _babyCandy = babyManeaterPluginType.GetField("BabyCandy", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)?.GetValue(null) as GameObject;
+                _mustache = babyManeaterPluginType.GetField("Mustache", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)?.GetValue(null) as GameObject;
+                _monocle = babyManeaterPluginType.GetField("Monocle", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)?.GetValue(null) as GameObject;
+                _leftHorn = babyManeaterPluginType.GetField("LeftHorn", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)?.GetValue(null) as GameObject;
+                _rightHorn = babyManeaterPluginType.GetField("RightHorn", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)?.GetValue(null) as GameObject;
+                _pacifier = babyManeaterPluginType.GetField("Pacifier", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)?.GetValue(null) as GameObject;
 
                 // If static prefabs were not populated, try to read the asset bundle directly.
                 if (_propellerHat == null || _babyCandy == null || _mustache == null || _monocle == null || _leftHorn == null || _rightHorn == null || _pacifier == null)
@@ -74,7 +74,7 @@ namespace BabySpec.Avatar
                     // The bundle is an instance field, read from the plugin object. Only prefabs
                     // still null are loaded from it.
                     AssetBundle bundle =
-                        bmePluginType.GetField("LiloBabyManeaterBundle", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)?.GetValue(info.Instance) as AssetBundle;
+                        babyManeaterPluginType.GetField("LiloBabyManeaterBundle", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)?.GetValue(info.Instance) as AssetBundle;
 
                     if (bundle != null)
                     {

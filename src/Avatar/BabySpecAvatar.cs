@@ -841,10 +841,10 @@ namespace BabySpec.Avatar
             }
 
             float radius = _cc.radius;
-            float halfPoietsToCenter = Mathf.Max(0f, _cc.height * 0.5f - radius);
+            float halfPointsToCenter = Mathf.Max(0f, _cc.height * 0.5f - radius);
             Vector3 center = transform.position + _cc.center;
-            Vector3 point1 = center + Vector3.up * halfPoietsToCenter;
-            Vector3 point2 = center - Vector3.up * Mathf.Max(0f, halfPoietsToCenter - Mathf.Min(0.08f, halfPoietsToCenter));
+            Vector3 point1 = center + Vector3.up * halfPointsToCenter;
+            Vector3 point2 = center - Vector3.up * Mathf.Max(0f, halfPointsToCenter - Mathf.Min(0.08f, halfPointsToCenter));
             float castRadiusInflate = Mathf.Min(0.02f, radius * 0.2f);
 
             Vector3 corrected = horizontalDelta;

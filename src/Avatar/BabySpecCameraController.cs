@@ -222,12 +222,12 @@ public class BabySpecCameraController : MonoBehaviour
         _playerDefaultLight.intensity = 366.9317f;
         _playerDefaultLight.enabled = false;
 
-        var hd2 = fallbackLightObj.AddComponent<UnityEngine.Rendering.HighDefinition.HDAdditionalLightData>();
-        if (hd2 != null)
+        var fallbackHd = fallbackLightObj.AddComponent<UnityEngine.Rendering.HighDefinition.HDAdditionalLightData>();
+        if (fallbackHd != null)
         {
-            hd2.affectsVolumetric = false;
-            hd2.SetIntensity(366.9317f, UnityEngine.Rendering.HighDefinition.LightUnit.Candela);
-            hd2.range = 12f;
+            fallbackHd.affectsVolumetric = false;
+            fallbackHd.SetIntensity(366.9317f, UnityEngine.Rendering.HighDefinition.LightUnit.Candela);
+            fallbackHd.range = 12f;
         }
     }
 
@@ -1024,14 +1024,14 @@ public class BabySpecCameraController : MonoBehaviour
         TextMeshProUGUI reference = null;
 
         // Poltergeist control text
-        TextMeshProUGUI polGroup2 = BabySpec.Compat.PoltergeistCompat.GetPoltergeistControlsText();
-        if (polGroup2 != null && polGroup2.gameObject.activeInHierarchy && polGroup2.text != null && polGroup2.text.Length > 0)
+        TextMeshProUGUI poltergeistControls = BabySpec.Compat.PoltergeistCompat.GetPoltergeistControlsText();
+        if (poltergeistControls != null && poltergeistControls.gameObject.activeInHierarchy && poltergeistControls.text != null && poltergeistControls.text.Length > 0)
         {
             // Text bounds of 0.01 or less mean the element has not been laid out, so it cannot
             // anchor the hint.
-            if (polGroup2.textBounds.extents.y > 0.01f)
+            if (poltergeistControls.textBounds.extents.y > 0.01f)
             {
-                reference = polGroup2;
+                reference = poltergeistControls;
             }
         }
 
