@@ -1025,8 +1025,7 @@ namespace BabySpec.Avatar
                 return;
             }
 
-            bool newState = !IsCrying;
-            SetCryingServerRpc(newState);
+            SetCryingServerRpc(!IsCrying);
         }
 
         private static int GetVanillaInteractableMask(PlayerControllerB player)

@@ -522,8 +522,7 @@ public class BabySpecCameraController : MonoBehaviour
         EnsurePlayerDefaultLight(localPlayer);
 
         // Yaw keeps the vanilla heading. Pitch starts at 10, a slight downward tilt.
-        Vector3 camEuler = _spectateCam.transform.eulerAngles;
-        _yaw = camEuler.y;
+        _yaw = _spectateCam.transform.eulerAngles.y;
         _pitch = 10f;
 
         // Ask the server to spawn the avatar at the chosen position.
@@ -672,16 +671,14 @@ public class BabySpecCameraController : MonoBehaviour
             StartOfRound.Instance.overrideSpectateCamera = true;
         }
 
-        bool canProcess = CanProcessSpectatorInput(out PlayerControllerB localPlayerInput);
-        if (canProcess)
+        if (CanProcessSpectatorInput(out _))
         {
             UpdateMouseLook();
         }
 
         if (LocalAvatar != null && LocalAvatar.IsActiveAvatar)
         {
-            bool localInputAllowed = CanProcessSpectatorInput(out PlayerControllerB localPlayerForMove);
-            LocalAvatar.TickLocalControl(_yaw, localInputAllowed);
+            LocalAvatar.TickLocalControl(_yaw, CanProcessSpectatorInput(out _));
         }
     }
 

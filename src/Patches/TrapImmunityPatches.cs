@@ -104,12 +104,11 @@ namespace BabySpec.Patches
                 // A disabled trigger and disableWhenRoundStarts triggers outside the ship phase
                 // must not kill an avatar passing through them.
                 if (__instance == null || !__instance.enabled) return false;
-                var strObj = StartOfRound.Instance;
                 if (__instance.disableWhenRoundStarts)
                 {
                     // Triggers flagged disableWhenRoundStarts affect an avatar only during the
                     // ship phase.
-                    if (strObj == null || !strObj.inShipPhase) return false;
+                    if (StartOfRound.Instance == null || !StartOfRound.Instance.inShipPhase) return false;
                 }
 
                 // Outside the facility, out-of-bounds triggers never affect an avatar.
