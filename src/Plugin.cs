@@ -45,7 +45,7 @@ namespace BabySpec
 
             // Soft dependencies are wired after PatchAll and reuse the same Harmony instance, so
             // all patches share one owner id.
-            BabySpec.Compat.PoltergeistCompat.Init(_harmony);
+            PoltergeistCompat.Init(_harmony);
             BabyManeaterCosmeticsBridge.EnsureInitialized();
 
             Log.LogInfo($"{PluginName} v{PluginVersion} loaded successfully!");

@@ -120,7 +120,7 @@ namespace BabySpec.Avatar
             // When every weight is zero, the weights are ignored and an enum value from 1 to 4 is
             // picked with equal chance.
             if (total <= 0)
-                return (BabySkinType)Rng.Next(1, 5) ;
+                return (BabySkinType)Rng.Next(1, 5);
 
             int roll = Rng.Next(total);
             if (roll < silly)

@@ -395,7 +395,7 @@ public class BabySpecCameraController : MonoBehaviour
         return true;
     }
 
-    private void OnToggleBabyMode(UnityEngine.InputSystem.InputAction.CallbackContext ctx)
+    private void OnToggleBabyMode(InputAction.CallbackContext ctx)
     {
         if (!ctx.performed || !CanProcessSpectatorInput(out PlayerControllerB localPlayer))
         {
@@ -412,7 +412,7 @@ public class BabySpecCameraController : MonoBehaviour
         }
     }
 
-    private void OnToggleCameraView(UnityEngine.InputSystem.InputAction.CallbackContext ctx)
+    private void OnToggleCameraView(InputAction.CallbackContext ctx)
     {
         if (!ctx.performed || !IsBabyModeActive || !CanProcessSpectatorInput(out _))
         {
@@ -424,7 +424,7 @@ public class BabySpecCameraController : MonoBehaviour
         UpdateControlsText();
     }
 
-    private void OnCryPressed(UnityEngine.InputSystem.InputAction.CallbackContext ctx)
+    private void OnCryPressed(InputAction.CallbackContext ctx)
     {
         if (!ctx.performed || !IsBabyModeActive || !CanProcessSpectatorInput(out _))
         {
@@ -437,7 +437,7 @@ public class BabySpecCameraController : MonoBehaviour
         }
     }
 
-    private void OnInteractPressed(UnityEngine.InputSystem.InputAction.CallbackContext ctx)
+    private void OnInteractPressed(InputAction.CallbackContext ctx)
     {
         if (!ctx.performed || !IsBabyModeActive || !CanProcessSpectatorInput(out _))
         {
@@ -451,7 +451,7 @@ public class BabySpecCameraController : MonoBehaviour
         }
     }
 
-    private void OnToggleControls(UnityEngine.InputSystem.InputAction.CallbackContext ctx)
+    private void OnToggleControls(InputAction.CallbackContext ctx)
     {
         if (!ctx.performed || !IsBabyModeActive || !CanProcessSpectatorInput(out _))
         {
@@ -462,7 +462,7 @@ public class BabySpecCameraController : MonoBehaviour
         UpdateControlsText();
     }
 
-    private void OnToggleLight(UnityEngine.InputSystem.InputAction.CallbackContext ctx)
+    private void OnToggleLight(InputAction.CallbackContext ctx)
     {
         if (!ctx.performed || !IsBabyModeActive || !CanProcessSpectatorInput(out _))
         {
@@ -528,7 +528,7 @@ public class BabySpecCameraController : MonoBehaviour
         // Ask the server to spawn the avatar at the chosen position.
         BabySpecNetworkManager.Instance.SetBabyModeServerRpc(true, false, spawnPosition, spawnInsideFactory);
 
-        BabySpec.Patches.SpectatorPatches.RequestCullingRefresh();
+        SpectatorPatches.RequestCullingRefresh();
 
         EnsureControlsUI();
         UpdateControlsText();
@@ -609,7 +609,7 @@ public class BabySpecCameraController : MonoBehaviour
         LocalAvatar = avatar;
         UpdateAvatarFirstPersonVisibility();
         UpdateControlsText();
-        BabySpec.Patches.SpectatorPatches.RequestCullingRefresh();
+        SpectatorPatches.RequestCullingRefresh();
     }
 
     public void UnbindLocalAvatar(BabySpecAvatar avatar)
@@ -718,7 +718,7 @@ public class BabySpecCameraController : MonoBehaviour
 
     private void UpdateMouseLook()
     {
-        UnityEngine.InputSystem.InputAction lookAction = IngamePlayerSettings.Instance?.playerInput?.actions?.FindAction("Look", false);
+        InputAction lookAction = IngamePlayerSettings.Instance?.playerInput?.actions?.FindAction("Look", false);
         if (lookAction == null)
         {
             return;
@@ -1079,7 +1079,7 @@ public class BabySpecCameraController : MonoBehaviour
     {
         try
         {
-            UnityEngine.InputSystem.InputAction jumpAction = IngamePlayerSettings.Instance?.playerInput?.actions?.FindAction("Jump", false);
+            InputAction jumpAction = IngamePlayerSettings.Instance?.playerInput?.actions?.FindAction("Jump", false);
             if (jumpAction != null)
             {
                 string formatted = jumpAction.GetBindingDisplayString(0);
