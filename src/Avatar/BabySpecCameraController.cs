@@ -671,14 +671,15 @@ public class BabySpecCameraController : MonoBehaviour
             StartOfRound.Instance.overrideSpectateCamera = true;
         }
 
-        if (CanProcessSpectatorInput(out _))
+        bool canProcess = CanProcessSpectatorInput(out _);
+        if (canProcess)
         {
             UpdateMouseLook();
         }
 
         if (LocalAvatar != null && LocalAvatar.IsActiveAvatar)
         {
-            LocalAvatar.TickLocalControl(_yaw, CanProcessSpectatorInput(out _));
+            LocalAvatar.TickLocalControl(_yaw, canProcess);
         }
     }
 
